@@ -65,9 +65,9 @@ namespace Intel.DAL.Services.Rdpi.Private.Packetizers.Impl
 
             if (currentTsub == null)
             {
-                // When the payload runs exactly to the end of the buffer, the whole buffer is used
-                // as the data rather than a copy. This is only a plain slice when position is 0.
-                if (byteCodeLength == _tsubLength)
+                // When the payload is the whole buffer, the buffer is used as the data rather than
+                // a copy.
+                if (position == 0 && byteCodeLength == _tsubLength)
                 {
                     _tsub.TsubPayload = new BitData();
                     _tsub.TsubPayload.Data = _buffer;
