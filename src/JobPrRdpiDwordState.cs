@@ -18,16 +18,16 @@ namespace Intel.DAL.Services.Rdpi.Private.Packetizers.Impl
             uint raw = _buffer[position];
             _rdpiPacket.JobPrId = (ushort)_jobPrIDField.Get(raw);
             short jobPrId = (short)_rdpiPacket.JobPrId;
-            short length = (short)_JobPrLenField.Get(raw);
+            ushort length = (ushort)_JobPrLenField.Get(raw);
             // An id of -1 marks an empty prerequisite, which must also carry a length of -1.
-            if ((jobPrId == -1) && (length != -1))
+            if ((jobPrId == -1) && ((short)length != -1))
             {
                 throw new RdpiInputPacketizerException("Job Prerequisite in Job {0} has a id of -1 but length is not -1;");
 
             }
             // The length field is one less than the word count: 0 means one word, 3 means four; -1
             // means none.
-            length = length == -1 ? (short)0 : (short)(length + 1);
+            length = (short)length == -1 ? (ushort)0 : (ushort)(length + 1);
             position++;
 
             // Counts the words left after the header, so the copy cannot run past the end of the

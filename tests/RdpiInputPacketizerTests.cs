@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Intel.DAL.Common.BinaryUtilities;
 using Intel.DAL.Services.Rdpi.Private.Common.Impl;
 using Intel.DAL.Services.Rdpi.Private.Packetizers.Impl;
@@ -59,6 +60,17 @@ namespace RdpiPacketizers.Tests
             Assert.Equal((2, 1, 5, 3), (task.JobId, task.JobPodSelector, task.JobPrId, task.TaskId));
             Assert.Equal(new uint[] { 0x11 }, task.Tsubs[0].TsubPayload.Data);
             Assert.True(task.TaskCompleteFlag && task.JobCompleteFlag);
+        }
+
+        [Fact]
+        public void PrerequisiteLength_WithItsTopBitSet_StillCountsWords()
+        {
+            uint[] prerequisites = Enumerable.Repeat(0xAAu, 0x8001).ToArray();
+            uint[] buffer = [0x00020100, 0x00058000, .. prerequisites, 0x00030100, 0x00000000, 0x11, TaskFence, JobFence];
+            var packetizer = Packetizer(buffer);
+
+            Assert.Equal(prerequisites, packetizer.GetNext().JobPrerequisites.Data);
+            Assert.Equal(new uint[] { 0x11 }, packetizer.GetNext().Tsubs[0].TsubPayload.Data);
         }
 
         [Fact]
