@@ -113,10 +113,9 @@ namespace Intel.DAL.Services.Rdpi.Private.Packetizers.Impl
                             _expectingMoreToParse = true;
 
                             _Parse();
-                            // Assumes _Parse enqueued at least one packet; if none was queued,
-                            // Dequeue throws InvalidOperationException, which the catch below does
-                            // not handle.
-                            packet = _packetQueue.Dequeue();
+                            // A buffer may end before anything queued a packet, after a task word
+                            // say; the packet parsed so far is then given.
+                            packet = _packetQueue.Count > 0 ? _packetQueue.Dequeue() : _currRdpiPacket;
                         }
                     }
                     _stopwatch.Stop("GetNext with PacketQueue.Count == 0");

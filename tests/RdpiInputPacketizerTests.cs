@@ -74,6 +74,19 @@ namespace RdpiPacketizers.Tests
         }
 
         [Fact]
+        public void BufferEndingAfterATaskWord_GivesThePacketSoFarAndLeavesTheJobOpen()
+        {
+            var packetizer = Packetizer(new uint[] { 0x00020100, 0xFFFFFFFF, 0x00030100 });
+
+            RdpiPacket packet = packetizer.GetNext();
+
+            Assert.Equal((2, 3), (packet.JobId, packet.TaskId));
+            Assert.Empty(packet.Tsubs);
+            Assert.False(packet.TaskCompleteFlag || packet.JobCompleteFlag);
+            Assert.Contains(2u, packetizer.OpenJobIds);
+        }
+
+        [Fact]
         public void JobLeftOpen_IsContinuedInTheNextBuffer_AndAnUnfencedPayloadHoldsItsWordsAlone()
         {
             var packetizer = Packetizer(
