@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Linq;
 using Intel.DAL.Services.Rdpi.Private.Common.Impl;
 using Intel.DAL.Services.Rdpi.Private.TrafficServer.Impl;
 using log4net;
@@ -134,8 +135,14 @@ namespace Intel.DAL.Services.Rdpi.Private.Packetizers.Impl
             }
         }
         // call this before adding vectors
+        // It parses against copies of the open jobs, their task ids and the packet queue, and puts
+        // them back after, so GetNext sees none of it.
         public bool IsBcaSyntaxCorrect(uint[] buffer)
         {
+            List<UInt32> openJobIds = new List<UInt32>(_openJobIds);
+            Dictionary<UInt32, List<UInt32>> jobTaskIds = _jobTaskIds.ToDictionary(pair => pair.Key, pair => new List<UInt32>(pair.Value));
+            Queue<RdpiPacket> packetQueue = _packetQueue;
+            _packetQueue = new Queue<RdpiPacket>();
             try
             {
                 _buffer = buffer;
@@ -154,6 +161,15 @@ namespace Intel.DAL.Services.Rdpi.Private.Packetizers.Impl
             catch(Exception)
             {
                 return false;    
+            }
+            finally
+            {
+                _openJobIds.Clear();
+                _openJobIds.AddRange(openJobIds);
+                _jobTaskIds.Clear();
+                foreach (var pair in jobTaskIds)
+                    _jobTaskIds.Add(pair.Key, pair.Value);
+                _packetQueue = packetQueue;
             }
             return true;
         }

@@ -187,12 +187,15 @@ namespace RdpiPacketizers.Tests
         }
 
         [Fact]
-        public void IsBcaSyntaxCorrect_TellsAGoodBcaFromAMalformedOne()
+        public void IsBcaSyntaxCorrect_TellsAGoodBcaFromAMalformedOne_AndLeavesTheParseAsItWas()
         {
-            var packetizer = Packetizer();
+            var packetizer = Packetizer(new uint[] { 0x00020100, 0xFFFFFFFF, 0x00030100, 0x00000000, 0x22, TaskFence, JobFence });
 
             Assert.True(packetizer.IsBcaSyntaxCorrect(new uint[] { 0x00020100, 0xFFFFFFFF, 0x00030100, 0x00000000, 0x11, TaskFence, JobFence }));
             Assert.False(packetizer.IsBcaSyntaxCorrect(new uint[] { 0x00030100, 0xFFFFFFFF, 0x00030100, JobFence }));
+
+            Assert.Equal(new uint[] { 0xFFFF }, packetizer.OpenJobIds);
+            Assert.Equal(new uint[] { 0x22 }, packetizer.GetNext().Tsubs[0].TsubPayload.Data);
         }
 
         [Fact]
