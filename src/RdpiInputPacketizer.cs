@@ -497,6 +497,8 @@ namespace Intel.DAL.Services.Rdpi.Private.Packetizers.Impl
                 {
                     _currJobId = _currRdpiPacket.JobId;
                     _openJobIds.Add(_currRdpiPacket.JobId);
+                    // Its task id list starts here, so a job fence straight after the header finds it.
+                    _jobTaskIds.TryAdd(_currRdpiPacket.JobId, new List<UInt32>());
                 }
             }
             else if(rdpiDwordState is SystemJobRdpiDwordState)
@@ -629,7 +631,7 @@ namespace Intel.DAL.Services.Rdpi.Private.Packetizers.Impl
             else if (rdpiDwordState is CloseJobRdpiDwordState)
             {
                 // Special jobs are left in the open list. For other jobs, removal throws if the
-                // job was never opened or had no tasks recorded.
+                // job was never opened.
                 if (!_currRdpiPacket.SpecialJob)
                     _RemoveOpenJobId((uint)_currRdpiPacket.JobId);
                 _packetQueue.Enqueue(_currRdpiPacket);
