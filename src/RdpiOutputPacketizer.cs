@@ -263,8 +263,8 @@ namespace Intel.DAL.Services.Rdpi.Private.Packetizers.Impl {
                         dataPayload = DataStream.Read();
 
                         if (dataPayload == null) {
-                            // End of stream
-                            outputList.Add(GetHeader(jobId, taskId, podId, tsubId, outputTsubType, 0));
+                            // End of stream: the header carries length -1, as no words follow it.
+                            outputList.Add(GetHeader(jobId, taskId, podId, tsubId, outputTsubType, -1));
                             _logger.InfoFormat(
                                 "Reached end of {4} DataStream. Job: 0x{0:X} Task: 0x{1:X} Pod: {2} Output Tsub Type: {3}",
                                 jobId,taskId,podId,outputTsubType,infiniteStream ? "infinite" : "finite");

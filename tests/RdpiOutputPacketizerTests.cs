@@ -109,7 +109,7 @@ namespace RdpiPacketizers.Tests
 
             Assert.Equal(new uint[] { 0x00020003, 0x10050001, 0x11, 0x22 }, _fixture.NextSent());
             Assert.Equal(new uint[] { 0x00020003, 0x10050000, 0x33 }, _fixture.NextSent());
-            Assert.Equal(new uint[] { 0x00020003, 0x10050000, Finalizer }, _fixture.NextSent());
+            Assert.Equal(new uint[] { 0x00020003, 0x1005FFFF, Finalizer }, _fixture.NextSent());
             Assert.Equal("DALCORE", stream.ReadThreadName);
         }
 
