@@ -44,7 +44,7 @@ namespace Intel.DAL.Services.Rdpi.Private.Packetizers.Impl
                 Array.Copy(_buffer, position, _rdpiPacket.JobPrerequisites.Data, 0, length);
             }
             // Skips the header and the copied words; with no data this is one past the header.
-            return position + (uint)length;
+            return position + length;
         }
         private static readonly BitField32 _jobPrIDField = InputFields.JOBPRID;
         private static readonly BitField32 _JobPrLenField = InputFields.LENGTH;

@@ -491,7 +491,7 @@ namespace Intel.DAL.Services.Rdpi.Private.Packetizers.Impl
             {
                 // A new job id that is already open is an error; job ids must be unique among open
                 // jobs.
-                if( _openJobIds.Contains((uint)_currRdpiPacket.JobId))// ERROR job id's must be unique
+                if( _openJobIds.Contains(_currRdpiPacket.JobId))// ERROR job id's must be unique
                     throw new RdpiInputPacketizerException(string.Format("Job ID {0} is alread open.", _currRdpiPacket.JobId));
                 else
                 {
@@ -511,14 +511,14 @@ namespace Intel.DAL.Services.Rdpi.Private.Packetizers.Impl
             else if (rdpiDwordState is ScpuJobRdpiDwordState)
             {
                 // SCPU and TCPU jobs are added on first sight and then stay open across buffers.
-                if (!_openJobIds.Contains((uint)_currRdpiPacket.JobId))
+                if (!_openJobIds.Contains(_currRdpiPacket.JobId))
                     _openJobIds.Add(_currRdpiPacket.JobId);
                 _currJobId = _currRdpiPacket.JobId;
                 _openJobTaskId = (Int16)_currRdpiPacket.TaskId;
             }
             else if (rdpiDwordState is TcpuJobRdpiDwordState)
             {
-                if (!_openJobIds.Contains((uint)_currRdpiPacket.JobId))
+                if (!_openJobIds.Contains(_currRdpiPacket.JobId))
                     _openJobIds.Add(_currRdpiPacket.JobId);
                 _currJobId = _currRdpiPacket.JobId;
                 _openJobTaskId = (Int16)_currRdpiPacket.TaskId;
@@ -633,7 +633,7 @@ namespace Intel.DAL.Services.Rdpi.Private.Packetizers.Impl
                 // Special jobs are left in the open list. For other jobs, removal throws if the
                 // job was never opened.
                 if (!_currRdpiPacket.SpecialJob)
-                    _RemoveOpenJobId((uint)_currRdpiPacket.JobId);
+                    _RemoveOpenJobId(_currRdpiPacket.JobId);
                 _packetQueue.Enqueue(_currRdpiPacket);
                 _currRdpiPacket = new RdpiPacket();
             }

@@ -86,10 +86,10 @@ namespace Intel.DAL.Services.Rdpi.Private.Packetizers.Impl
             {
                 // Grows the capacity by 32 bits per word, then copies to the byte offset at the
                 // old end and sets the size to the new total.
-                currentTsub.TsubPayload.BitCapacity = ((DataStore)currentTsub.TsubPayload).BitSize + _tsubLength * 32;
-                Int32 destination = ((DataStore)currentTsub.TsubPayload).BitSize / 8;
+                currentTsub.TsubPayload.BitCapacity = currentTsub.TsubPayload.BitSize + _tsubLength * 32;
+                Int32 destination = currentTsub.TsubPayload.BitSize / 8;
                 Buffer.BlockCopy(_buffer, 4 * (Int32)position, currentTsub.TsubPayload.Data, destination, 4 * _tsubLength);
-                ((DataStore)currentTsub.TsubPayload).BitSize = currentTsub.TsubPayload.BitCapacity;
+                currentTsub.TsubPayload.BitSize = currentTsub.TsubPayload.BitCapacity;
             }
 
             return position + _tsubLength;

@@ -22,7 +22,7 @@ namespace Intel.DAL.Services.Rdpi.Private.Packetizers.Impl
 
             uint raw = _buffer[position];
             Tsub.TsubId = (ushort)_tsubIDField.Get(raw);
-            Tsub.InputTsubType = (eInputTsubType)_determineTsubType(_tsubTypeField.Get(raw));
+            Tsub.InputTsubType = _determineTsubType(_tsubTypeField.Get(raw));
             TsubLength = (ushort)_tsubLenField.Get(raw);
             // Same encoding as prerequisites: the field holds the count minus one, and all ones
             // (-1 as a short) means zero words.
