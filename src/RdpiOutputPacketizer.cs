@@ -31,15 +31,15 @@ namespace Intel.DAL.Services.Rdpi.Private.Packetizers.Impl {
         /// Each field maximum is the all-ones value of the field's bit width from the output field
         /// table, so these limits follow that table rather than being fixed here.
         /// </summary>
-        private readonly int MAX_TSUB_LENGTH = (1 << (int)RDPIPrivateDefs.Packetizers.OutputFields.LENGTH.Size)
+        private readonly int MAX_TSUB_LENGTH = (1 << RDPIPrivateDefs.Packetizers.OutputFields.LENGTH.Size)
                                              - 1;
-        private readonly int MAX_COREID = (1 << (int)RDPIPrivateDefs.Packetizers.OutputFields.COREID.Size) - 1;
-        private readonly int MAX_TSUB_TYPE = (1 << (int) RDPIPrivateDefs.Packetizers.OutputFields.TSUB_TYPE.Size) - 1;
-        private readonly int MAX_TSUBID = (1 << (int) RDPIPrivateDefs.Packetizers.OutputFields.TSUBID.Size) - 1;
-        private readonly int MAX_TSUB_PODID = (1 << (int) RDPIPrivateDefs.Packetizers.OutputFields.TSUB_PODID.Size) -
+        private readonly int MAX_COREID = (1 << RDPIPrivateDefs.Packetizers.OutputFields.COREID.Size) - 1;
+        private readonly int MAX_TSUB_TYPE = (1 << RDPIPrivateDefs.Packetizers.OutputFields.TSUB_TYPE.Size) - 1;
+        private readonly int MAX_TSUBID = (1 << RDPIPrivateDefs.Packetizers.OutputFields.TSUBID.Size) - 1;
+        private readonly int MAX_TSUB_PODID = (1 << RDPIPrivateDefs.Packetizers.OutputFields.TSUB_PODID.Size) -
                                              1;
-        private readonly int MAX_TASKID = (1 << (int) RDPIPrivateDefs.Packetizers.OutputFields.TASKID.Size) - 1;
-        private readonly int MAX_JOBID = (1 << (int) RDPIPrivateDefs.Packetizers.OutputFields.JOBID.Size) - 1;
+        private readonly int MAX_TASKID = (1 << RDPIPrivateDefs.Packetizers.OutputFields.TASKID.Size) - 1;
+        private readonly int MAX_JOBID = (1 << RDPIPrivateDefs.Packetizers.OutputFields.JOBID.Size) - 1;
 
         private const int POD_INFO_LENGTH = 7;
 
@@ -416,13 +416,13 @@ namespace Intel.DAL.Services.Rdpi.Private.Packetizers.Impl {
                     _EncodeTsubHeader(pod.LogicalId, tsubId, eOutputTsubType.PodConnected, length, ref simicsDiscoveryPacket[writeOffset]);
                     writeOffset++;
 
-                    _EncodeVendorAndPodType((uint)pod.PodType, pod.VendorID, ref simicsDiscoveryPacket[writeOffset]);
+                    _EncodeVendorAndPodType(pod.PodType, pod.VendorID, ref simicsDiscoveryPacket[writeOffset]);
                     writeOffset++;
 
-                    simicsDiscoveryPacket[writeOffset] = ((uint)pod.PhysicalId);
+                    simicsDiscoveryPacket[writeOffset] = pod.PhysicalId;
                     writeOffset++;
 
-                    simicsDiscoveryPacket[writeOffset] = ((uint)pod.LinkType);
+                    simicsDiscoveryPacket[writeOffset] = pod.LinkType;
                     writeOffset++;
 
                     simicsDiscoveryPacket[writeOffset] = pod.FPGAVersion;
@@ -472,8 +472,8 @@ namespace Intel.DAL.Services.Rdpi.Private.Packetizers.Impl {
 
             uint logicalPodId = pod.LogicalId;
             uint physicalPodId = pod.PhysicalId;
-            uint linkType = (uint)pod.LinkType;
-            uint podType = (uint)pod.PodType;
+            uint linkType = pod.LinkType;
+            uint podType = pod.PodType;
             uint fpgaVersion = pod.FPGAVersion;
             uint driverVersion = pod.DriverVersion;
             uint boardIpn = pod.BoardIpn;
@@ -504,7 +504,7 @@ namespace Intel.DAL.Services.Rdpi.Private.Packetizers.Impl {
             podPacket[index] = physicalPodId;
             index++;
 
-            podPacket[index] = (uint)linkType;
+            podPacket[index] = linkType;
             index++;
 
             podPacket[index] = fpgaVersion;
