@@ -627,8 +627,7 @@ namespace Intel.DAL.Services.Rdpi.Private.Packetizers.Impl {
         }
 
         private void _EncodeCoreId( uint coreId, ref uint dword ) {
-            // Hard-coded at 15 rather than using MAX_COREID.
-            if (coreId > 15) {
+            if (coreId > MAX_COREID) {
                 throw new RdpiOutputPacketizerException("coreId is too large to be encoded in 4 bits.");
             }
 
