@@ -252,7 +252,7 @@ namespace Intel.DAL.Services.Rdpi.Private.Packetizers.Impl {
                                        DataStream.MaxDataAvailableSize, jobId, taskId, podId, outputTsubType);
 
                     Nullable<long> maxDataAvailableSize = DataStream.MaxDataAvailableSize;
-                    long accumulatedBytes = 0;
+                    long accumulatedDwords = 0;
                     uint[] dataPayload = null;
 
                     byte tsubId = 0;
@@ -309,30 +309,29 @@ namespace Intel.DAL.Services.Rdpi.Private.Packetizers.Impl {
                             outputList.Add(dataPayload);
                         }
 
-                        // Despite its name, this counts words, not bytes, and is compared against
-                        // MaxDataAvailableSize in the same units.
-                        accumulatedBytes += dataLength;
+                        // Compared against MaxDataAvailableSize, which is in words as well.
+                        accumulatedDwords += dataLength;
 
                         _logger.InfoFormat("Read {0} DataStream. Job: 0x{1:X} Task: 0x{2:X} Pod: {3} Output Tsub Type: {4}", dataPayload.Length, jobId, taskId, podId, outputTsubType);
                         // Reading more than the declared size is treated as an error; it is caught
                         // below, only logged, and the finalizer is never sent.
-                        if (!infiniteStream && accumulatedBytes > maxDataAvailableSize) {
+                        if (!infiniteStream && accumulatedDwords > maxDataAvailableSize) {
                             throw (new RdpiOutputPacketizerException("IDataStream provides excess data"));
                         }
                         // Reaching the exact declared size ends the stream before this read is
                         // sent, so its words go out in the final batch together with the
                         // finalizer.
-                        if (!infiniteStream && accumulatedBytes == maxDataAvailableSize) {
+                        if (!infiniteStream && accumulatedDwords == maxDataAvailableSize) {
                             break;
                         }
 
                         _publicJobPerfLogger.InfoFormat("{0:x4}_{1:x4}: RdpiOutputPacketizer: Sending RdpiClient {2} writeback payloads",
                                                 outputPacket.JobId, outputPacket.TaskId, outputList.Count);
                         _publicHangDebugLogger.InfoFormat("{0:X4}_{1:X4}: RdpiServer: {2} dwords of wb sent to JE, {3}. TotalAccumulatedForTask {4}",
-                                                   jobId, taskId, dataPayload.Length, outputTsubType, accumulatedBytes);
+                                                   jobId, taskId, dataPayload.Length, outputTsubType, accumulatedDwords);
                         _rdpiServer.SendNext(outputList);
                         _logger.InfoFormat(
-                            "Sent {0} WB dwords to RdpiServer. Job: 0x{1:X} Task: 0x{2:X} Pod: {3} Output Tsub Type: {4}", accumulatedBytes, jobId, taskId, podId, outputTsubType);
+                            "Sent {0} WB dwords to RdpiServer. Job: 0x{1:X} Task: 0x{2:X} Pod: {3} Output Tsub Type: {4}", accumulatedDwords, jobId, taskId, podId, outputTsubType);
                         if (_logger.IsDebugEnabled) {
                             if (outputTsubType == eOutputTsubType.HIssueCoverageData || outputTsubType == eOutputTsubType.CoverageData) {
                                 foreach (uint num in dataPayload)
@@ -353,8 +352,8 @@ namespace Intel.DAL.Services.Rdpi.Private.Packetizers.Impl {
                                             outputPacket.JobId, outputPacket.TaskId, outputList.Count);
                     _rdpiServer.SendNext(outputList);
                     _logger.InfoFormat(
-                        "Sent {0} WB dwords to RdpiServer.Job: 0x{1:X} Task: 0x{2:X} Pod: {3} Output Tsub Type: {4}", accumulatedBytes, jobId, taskId, podId, outputTsubType);
-                    _publicHangDebugLogger.InfoFormat("{0:X4}_{1:X4}: RdpiServer: Total {2} WB dwords to JE", jobId, taskId, accumulatedBytes);
+                        "Sent {0} WB dwords to RdpiServer.Job: 0x{1:X} Task: 0x{2:X} Pod: {3} Output Tsub Type: {4}", accumulatedDwords, jobId, taskId, podId, outputTsubType);
+                    _publicHangDebugLogger.InfoFormat("{0:X4}_{1:X4}: RdpiServer: Total {2} WB dwords to JE", jobId, taskId, accumulatedDwords);
                     if (_logger.IsDebugEnabled) {
                         if (outputTsubType == eOutputTsubType.HIssueCoverageData && dataPayload!=null) {
                             foreach (uint num in dataPayload)
@@ -365,7 +364,7 @@ namespace Intel.DAL.Services.Rdpi.Private.Packetizers.Impl {
                     }
                     
                     _logger.InfoFormat(
-                        "Sent {0} WB dwords to RdpiServer. Plus a header and finalizer dwords. Job: {1} Task: {2} Pod: {3} Output Tsub Type: {4}", accumulatedBytes, jobId, taskId, podId, outputTsubType);
+                        "Sent {0} WB dwords to RdpiServer. Plus a header and finalizer dwords. Job: {1} Task: {2} Pod: {3} Output Tsub Type: {4}", accumulatedDwords, jobId, taskId, podId, outputTsubType);
                 }
             } catch (Exception e)
             {
