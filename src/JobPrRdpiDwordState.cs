@@ -18,7 +18,7 @@ namespace Intel.DAL.Services.Rdpi.Private.Packetizers.Impl
             uint raw = _buffer[position];
             _rdpiPacket.JobPrId = (ushort)_jobPrIDField.Get(raw);
             short jobPrId = (short)_rdpiPacket.JobPrId;
-            ushort length = (ushort)_JobPrLenField.Get(raw);
+            ushort length = (ushort)_jobPrLenField.Get(raw);
             // An id of -1 marks an empty prerequisite, which must also carry a length of -1.
             if ((jobPrId == -1) && ((short)length != -1))
             {
@@ -47,6 +47,6 @@ namespace Intel.DAL.Services.Rdpi.Private.Packetizers.Impl
             return position + length;
         }
         private static readonly BitField32 _jobPrIDField = InputFields.JOBPRID;
-        private static readonly BitField32 _JobPrLenField = InputFields.LENGTH;
+        private static readonly BitField32 _jobPrLenField = InputFields.LENGTH;
     }
 }
