@@ -1,4 +1,3 @@
-// Our own code.
 using Intel.DAL.Common;
 using Intel.DAL.Common.BinaryUtilities;
 using Intel.DAL.Services.Rdpi.Private.Common.Impl;
@@ -71,7 +70,7 @@ namespace Intel.DAL.Services.Rdpi.Private.Packetizers.Impl {
             bool hwDebugInType = false;
             // Covers Resync_HWD, JtagScanHD and raw values 209 to 223 other than 216; any new
             // member in this range has to be added here.
-            if (this.InputTsubType == Private.Common.Impl.eInputTsubType.Resync_HWD ||
+            if (this.InputTsubType == eInputTsubType.Resync_HWD ||
                 (int)this.InputTsubType == 209 ||
                 (int)this.InputTsubType == 210 ||
                 (int)this.InputTsubType == 211 ||
@@ -79,7 +78,7 @@ namespace Intel.DAL.Services.Rdpi.Private.Packetizers.Impl {
                 (int)this.InputTsubType == 213 ||
                 (int)this.InputTsubType == 214 ||
                 (int)this.InputTsubType == 215 ||
-                this.InputTsubType == Private.Common.Impl.eInputTsubType.JtagScanHD     ||
+                this.InputTsubType == eInputTsubType.JtagScanHD     ||
                 (int)this.InputTsubType == 217 ||
                 (int)this.InputTsubType == 218 ||
                 (int)this.InputTsubType == 219 ||
